@@ -247,7 +247,7 @@ namespace UpdateOnLine
                                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                     wc.Headers.Add("user-agent", "UpDate APP");
                                     WriteLogFile("Загрузка файла \"" + FileOut + "\" из\"" + UpdateResource + "\" .......");
-                                    wc.DownloadFile(new Uri(UpdateResource + @FileIn), FileOut);
+                                    wc.DownloadFile(new Uri(UpdateResource + FileIn), FileOut);
                                     WriteLogFile("Успешно загруженный файл \"" + FileOut + "\" из \"" + UpdateResource + "\"");
                                     WriteLogFile("Загруженный файл сохранен в: " + CurDir);
                                     return true;
