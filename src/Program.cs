@@ -118,7 +118,7 @@ namespace UpdateOnLine
                   }
                   catch (Exception ex)
                   {
-                        WriteLogFileErr("ERROR: GetVersionFile: " + ex.Message.ToString());
+                        WriteLogFileErr("ERROR: GetVersionFile: " + ex.Message);
                         return false;
                   }
             }
@@ -220,7 +220,7 @@ namespace UpdateOnLine
                   }
                   catch (Exception ex)
                   {
-                        WriteLogFileErr("ERROR: LoadFile: " + ex.Message.ToString());
+                        WriteLogFileErr("ERROR: LoadFile: " + ex.Message);
                   }
             }
 
@@ -256,7 +256,7 @@ namespace UpdateOnLine
                   }
                   catch (Exception ex)
                   {
-                        WriteLogFileErr("ERROR DownloadFileFromWeb: " + ex.Message.ToString());
+                        WriteLogFileErr("ERROR DownloadFileFromWeb: " + ex.Message);
                         return false;
                   }
                   return false;
@@ -277,7 +277,7 @@ namespace UpdateOnLine
                         }
                         catch (Exception ex)
                         {
-                              WriteLogFileErr("ERROR Loading UpdateOnLine.config\n" + ex.Message.ToString());
+                              WriteLogFileErr("ERROR Loading UpdateOnLine.config\n" + ex.Message);
                               Environment.Exit(1);
                         }
                   }
@@ -359,7 +359,7 @@ namespace UpdateOnLine
                   }
                   catch (Exception ex)
                   {
-                        WriteLogFileErr("ERROR ReadSetting: Ошибка для ключа [" + key + "] в файле [" + FileName + "]" + ex.Message.ToString());
+                        WriteLogFileErr("ERROR ReadSetting: Ошибка для ключа [" + key + "] в файле [" + FileName + "]" + ex.Message);
                         return "";
                   }
                   return result;
@@ -400,7 +400,7 @@ namespace UpdateOnLine
                   }
                   catch (Exception ex)
                   {
-                        WriteLogFileErr("ERROR ReadSettingList: в файле [" + FileName + "]" + ex.Message.ToString());
+                        WriteLogFileErr("ERROR ReadSettingList: в файле [" + FileName + "]" + ex.Message);
                         return new List<UpDateList>();
                   }
 
@@ -422,7 +422,7 @@ namespace UpdateOnLine
                   }
                   catch (Exception ex)
                   {
-                        WriteLogFileErr("ERROR: No configuration file found.\n" + ex.Message.ToString());
+                        WriteLogFileErr("ERROR: No configuration file found.\n" + ex.Message);
                         Environment.Exit(1);
                         return null;
                   }
